@@ -261,16 +261,11 @@ namespace UnityEngine
         }
     }
 
+    // Nothing is placed on a screen here, so a rectangle holds nothing.
     public struct Rect
     {
-        public float x, y, width, height;
-
         public Rect(float x, float y, float width, float height)
         {
-            this.x = x;
-            this.y = y;
-            this.width = width;
-            this.height = height;
         }
     }
 
