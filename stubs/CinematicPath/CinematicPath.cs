@@ -38,7 +38,7 @@ public class CinematicPath : BaseUnityPlugin
             UpdateVisuals(null);
         }
         if (Input.GetKeyDown(KeyCode.Mouse1)) showAllMenu = !showAllMenu;
-        if (!isPlaying && !showAllMenu && !isEditMode) HandleFreeCamInput();
+        if (!isPlaying && !showAllMenu) HandleFreeCamInput();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
