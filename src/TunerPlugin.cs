@@ -238,12 +238,12 @@ namespace EllaVan.CinematicPathToolkit
             }
             // Our own freecam movement while CinematicPath's menu is closed.
             if (TakeOverMove.Value && !Open && InFreeCam() && !IsPlaying() && !TheirMenuOpen()) DoMovement();
+            // Stop the preview once the segment's time is up.
+            if (_stopAt > 0f && Time.time >= _stopAt) Stop();
             if (!Open) return;
             // Keep the cursor free while this window is open.
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
-            // Stop the preview once the segment's time is up.
-            if (_stopAt > 0f && Time.time >= _stopAt) Stop();
             // Escape closes the window through the same Toggle, so the cursor is re-locked just as
             // it is with the hotkey.
             if (Input.GetKeyDown(KeyCode.Escape)) Toggle();
@@ -407,9 +407,9 @@ namespace EllaVan.CinematicPathToolkit
 
                 Vector3 p = PosOf(cp);
                 // Each position slider only spans ±25 m around _posCenter. Once a point lies more
-                // than 30 m away, it would sit past the slider's end, so the centre jumps to the
-                // point.
-                if ((p - _posCenter).sqrMagnitude > 30f * 30f) _posCenter = p;   // point far away: re-center range
+                // than 25 m away, it may sit past a slider's end, which would clamp it there, so the
+                // centre jumps to the point.
+                if ((p - _posCenter).sqrMagnitude > 25f * 25f) _posCenter = p;   // point far away: re-center range
 
                 GUILayout.BeginHorizontal();
                 GUILayout.Label("X 前/后", GUILayout.Width(56));
@@ -493,9 +493,9 @@ namespace EllaVan.CinematicPathToolkit
                 float curDur = Duration(a, len, ang);
                 // A duration is cached per segment. It starts from the value derived from the
                 // checkpoint speeds, or 3 s when that comes out near zero, such as for a
-                // zero-length segment with no turn.
+                // zero-length segment with no turn; a near-zero value never replaces it later.
                 if (!_dur.ContainsKey(i)) _dur[i] = curDur > 0.05f ? curDur : 3f;
-                else if (!GUI.changed && Mathf.Abs(_dur[i] - curDur) > 0.02f) _dur[i] = curDur;
+                else if (!GUI.changed && curDur > 0.05f && Mathf.Abs(_dur[i] - curDur) > 0.02f) _dur[i] = curDur;
 
                 GUILayout.BeginHorizontal();
                 GUILayout.Label(string.Format("#{0}→#{1}", i + 1, i + 2), GUILayout.Width(52));

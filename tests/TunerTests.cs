@@ -226,6 +226,8 @@ public class TunerTests
         Press(KeyCode.F6);
         Assert.Contains("0.0m 20°  <7: 0.667", Row("#1→#2"));
         Assert.Contains("0.0m 0°  <8: 3 ", Row("#2→#3"));
+        Run(1);
+        Assert.Contains("0.0m 0°  <8: 3 ", Row("#2→#3"));
     }
 
     [Fact]
@@ -244,9 +246,10 @@ public class TunerTests
         Record((0f, 0f, 0f));
         Press(KeyCode.F6);
         Assert.Contains("-25..25", Row("X 前/后"));
-        Points[0].pos = new Vector3(100f, 0f, 0f);
+        Points[0].pos = new Vector3(27f, 0f, 0f);
         Run(1);
-        Assert.Contains("75..125", Row("X 前/后"));
+        Assert.Contains("2..52", Row("X 前/后"));
+        Assert.Equal(27f, Points[0].pos.x);
     }
 
     [Fact]

@@ -378,9 +378,11 @@ namespace UnityEngine
             int n = ++_sliders;
             if (n == _slide)
             {
-                value = Mathf.Clamp(_value, leftValue, rightValue);
+                value = _value;
                 GUI.changed = true;
             }
+            // A slider holds no value past its ends.
+            value = Mathf.Clamp(value, leftValue, rightValue);
             Put(string.Format(CultureInfo.InvariantCulture, "<{0}: {1:0.###} in {2:0.##}..{3:0.##}>", n, value, leftValue, rightValue));
             return value;
         }
