@@ -272,7 +272,7 @@ namespace EllaVan.CinematicPathToolkit
         }
 
         // ---------- data ----------
-        IList Cps()
+        IList Checkpoints()
         {
             if (Cp == null) return null;
             return CheckpointsField.GetValue(Cp) as IList;
@@ -314,7 +314,7 @@ namespace EllaVan.CinematicPathToolkit
 
         void SetDuration(int index, float seconds)
         {
-            IList list = Cps();
+            IList list = Checkpoints();
             if (list == null) return;
             try { RecalcMethod.Invoke(Cp, new object[] { list, index, seconds, true }); }
             catch (Exception ex) { Log.LogWarning("set duration failed: " + ex.Message); }
@@ -322,7 +322,7 @@ namespace EllaVan.CinematicPathToolkit
 
         void Play(int index, float seconds)
         {
-            IList list = Cps();
+            IList list = Checkpoints();
             if (list == null || list.Count < 2) return;
             try
             {
@@ -361,7 +361,7 @@ namespace EllaVan.CinematicPathToolkit
         void OnGUI()
         {
             if (!Ready || !Open || Cp == null) return;
-            IList list = Cps();
+            IList list = Checkpoints();
             int n = list == null ? 0 : list.Count;
             // When the checkpoint count changes, segment indices may now point at different pairs,
             // so the cache is dropped and the selection is clamped into [0, n-1]. With n == 0 the
@@ -372,7 +372,7 @@ namespace EllaVan.CinematicPathToolkit
 
         void DrawWindow(int id)
         {
-            IList list = Cps();
+            IList list = Checkpoints();
             int n = list == null ? 0 : list.Count;
             int segs = Mathf.Max(0, n - 1);
 
@@ -514,7 +514,7 @@ namespace EllaVan.CinematicPathToolkit
             GUILayout.BeginHorizontal();
             if (GUILayout.Button("全播"))
             {
-                IList l2 = Cps();
+                IList l2 = Checkpoints();
                 if (l2 != null && l2.Count >= 2)
                 {
                     Play(0, 1f);
