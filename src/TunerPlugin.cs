@@ -434,7 +434,7 @@ namespace EllaVan.CinematicPathToolkit
                 float pitch = er.x > 180f ? er.x - 360f : er.x;
                 GUILayout.BeginHorizontal();
                 GUILayout.Label("朝向 左右", GUILayout.Width(56));
-                float ny2 = GUILayout.HorizontalSlider(er.y, 0f, 360f, GUILayout.Width(300));
+                float nyaw = GUILayout.HorizontalSlider(er.y, 0f, 360f, GUILayout.Width(300));
                 GUILayout.Label(er.y.ToString("0"), GUILayout.Width(64));
                 GUILayout.EndHorizontal();
                 GUILayout.BeginHorizontal();
@@ -447,11 +447,11 @@ namespace EllaVan.CinematicPathToolkit
                 // Yaw is compared with DeltaAngle because eulerAngles can come back as 359.9 for a
                 // stored 0. A plain difference would count that as a 360° change and rewrite the
                 // rotation every frame.
-                bool rotChanged = Mathf.Abs(Mathf.DeltaAngle(ny2, er.y)) > 0.01f || Mathf.Abs(np - pitch) > 0.01f;
+                bool rotChanged = Mathf.Abs(Mathf.DeltaAngle(nyaw, er.y)) > 0.01f || Mathf.Abs(np - pitch) > 0.01f;
                 if (posChanged) { PosField.SetValue(cp, new Vector3(nx, ny, nz)); Dirty(); }
                 // The rotation is rebuilt from the yaw and pitch sliders alone, so any roll stored
                 // on the checkpoint is dropped on the first edit.
-                if (rotChanged) { RotField.SetValue(cp, Quaternion.Euler(np, ny2, 0f)); Dirty(); }
+                if (rotChanged) { RotField.SetValue(cp, Quaternion.Euler(np, nyaw, 0f)); Dirty(); }
 
                 TickVisuals();
                 GUILayout.Label("X/Y/Z 滑条窗口 = 当前值 ±25 米；想让窗口挪到别处，先把点飞过去再拉一下");
